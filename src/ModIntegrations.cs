@@ -96,18 +96,14 @@ internal static class ModIntegrations
             return 0;
         }
 
-        // Fixed start days for any other year length.
-        switch (season)
+        // Any other year length starts the seasons at its quarters: 92 gives 0, 23, 46 and 69,
+        // and 120 gives 0, 30, 60 and 90.
+        if (season < 1 || season > 4)
         {
-            // These four days are 23 apart and do not scale with yearLength, so a 120-day year
-            // still puts season 4 on day 69.
-            case 1: return 0;
-            case 2: return 23;
-            case 3: return 46;
-            case 4: return 69;
+            return 0;
         }
 
-        return 0;
+        return (season - 1) * yearLength / 4;
     }
 
     internal static void ApplyClimateSeason(StartingOptionsSettings options)
