@@ -61,7 +61,7 @@ public class CargoStowTests
         Assert.All(crates, crate => Assert.DoesNotContain(crate.instanceId, SaveablePrefab.existingInstanceIds));
         Assert.Equal(crates.Count, crates.Select(crate => crate.instanceId).Distinct().Count());
         Assert.All(crates, crate => Assert.InRange(cache.Count(item => item.crateId == crate.instanceId), 1, crateCount));
-        int room = Mathf.Clamp(survey.Slots.Count - 2 - crates.Count, 0, 40);
+        int room = System.Math.Clamp(survey.Slots.Count - 2 - crates.Count, 0, 40);
         Assert.Equal(room, cache.Count(item => item.prefabIndex == 11));
     }
 

@@ -154,7 +154,10 @@ public class ShipItem : MonoBehaviour
     public Transform currentWalkCol;
     public int frameCounter;
     public ItemRigidbody itemRigidbodyC;
+    // Written by the plug-in through reflection.
+#pragma warning disable CS0169
     private Collider currentlyStayedEmbarkCol;
+#pragma warning restore CS0169
 
     public ItemRigidbody GetItemRigidbody() { return itemRigidbodyC; }
 
@@ -172,7 +175,6 @@ public class ShipItem : MonoBehaviour
     {
         currentActualBoat = null;
         currentWalkCol = null;
-        currentlyStayedEmbarkCol = null;
         transform.SetParent(null);
     }
 }

@@ -26,9 +26,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
     }
 
     public static class Resources
@@ -92,15 +90,6 @@ namespace UnityEngine
             coroutines.RemoveAll(r => r.owner == null);
             return coroutines.Count;
         }
-
-        internal static void Reset()
-        {
-            coroutines.Clear();
-            pending.Clear();
-            foreach (GameObject go in objects.ToArray())
-                Object.Destroy(go);
-            objects.Clear();
-        }
     }
 
     // Stand-in-only hooks for the host-less runs and tests; Unity itself has no such calls.
@@ -109,8 +98,6 @@ namespace UnityEngine
         public static int RunFrame() => World.RunFrame();
 
         public static void MakeAsset(GameObject root) => root.transform.root.gameObject.isAsset = true;
-
-        public static void Reset() => World.Reset();
     }
 }
 
@@ -121,10 +108,8 @@ namespace UnityEngine.SceneManagement
         internal Scene(bool loaded)
         {
             isLoaded = loaded;
-            name = loaded ? "Main" : "";
         }
 
         public bool isLoaded { get; }
-        public string name { get; }
     }
 }

@@ -45,7 +45,6 @@ namespace UnityEngine
 
         public static bool operator ==(Object a, Object b) => Same(a, b);
         public static bool operator !=(Object a, Object b) => !Same(a, b);
-        public static implicit operator bool(Object exists) => !Same(exists, null);
 
         public override bool Equals(object other) => (other is null || other is Object) && Same(this, other as Object);
         public override int GetHashCode() => id;
@@ -57,10 +56,6 @@ namespace UnityEngine
         internal bool isAsset;
         private bool active = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -71,7 +66,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public SceneManagement.Scene scene => new SceneManagement.Scene(!transform.root.gameObject.isAsset);
 
@@ -82,7 +76,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            if (!typeof(Component).IsAssignableFrom(componentType)) throw new ArgumentException(componentType + " is not a Component");
             Component c = Attach(componentType);
             const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             MethodInfo awake = null;
@@ -101,16 +94,7 @@ namespace UnityEngine
 
         private Component Attach(Type type)
         {
-            Component c;
-            Component.creating++;
-            try
-            {
-                c = (Component)Activator.CreateInstance(type, nonPublic: true);
-            }
-            finally
-            {
-                Component.creating--;
-            }
+            Component c = (Component)Activator.CreateInstance(type, nonPublic: true);
             c.owner = this;
             components.Add(c);
             return c;
@@ -186,13 +170,7 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        [ThreadStatic] internal static int creating;
         internal GameObject owner;
-
-        protected Component()
-        {
-            if (creating == 0) throw new InvalidOperationException("Components are created with GameObject.AddComponent.");
-        }
 
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
@@ -208,14 +186,9 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (destroyed) return;
-            if (this is Transform)
-                Debug.LogError("Can't destroy the Transform of '" + owner.name + "'; destroy the GameObject instead.");
-            else
-            {
-                owner.components.Remove(this);
-                destroyed = true;
-            }
+            if (destroyed || this is Transform) return;
+            owner.components.Remove(this);
+            destroyed = true;
         }
     }
 
@@ -250,27 +223,15 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentTransform;
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            for (Transform t = parent; t != null; t = t.parentTransform)
-            {
-                if (t != this) continue;
-                Debug.LogError("Cannot make '" + name + "' a child of itself or of its own child.");
-                return;
-            }
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
             parentTransform?.children.Remove(this);
@@ -304,8 +265,6 @@ namespace UnityEngine
             parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -326,8 +285,5 @@ namespace UnityEngine
             Vector3 s = localScale;
             return new Vector3(Div(p.x, s.x), Div(p.y, s.y), Div(p.z, s.z));
         }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
     }
 }

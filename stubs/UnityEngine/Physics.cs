@@ -107,7 +107,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider == null ? null : collider.transform;
     }
 
     public enum QueryTriggerInteraction
@@ -120,7 +119,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = -1;
 
         // World box of a box collider: centre, unit axes and half extents along them.
         private struct Box
@@ -192,8 +190,8 @@ namespace UnityEngine
             return true;
         }
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             List<RaycastHit> hits = new List<RaycastHit>();
             Vector3 dir = direction.normalized;
@@ -204,8 +202,8 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
             bool any = false;
@@ -218,15 +216,15 @@ namespace UnityEngine
             return any;
         }
 
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             Vector3 dir = end - start;
             return Raycast(start, dir, out hitInfo, dir.magnitude, layerMask, queryTriggerInteraction);
         }
 
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             Box query = new Box(center, orientation, halfExtents);
             List<Collider> found = new List<Collider>();
