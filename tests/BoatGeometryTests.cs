@@ -27,6 +27,7 @@ public class BoatGeometryTests
         // Deck top at 1.0, cabin roof underside at 2.9, roof top (3.1) never a floor.
         Assert.NotEmpty(space.Cells);
         Assert.All(space.Cells, c => Assert.InRange(c.FloorY, 0.99f, 1.01f));
+        Assert.All(space.Cells, c => Assert.Equal(2, c.Level));
         var covered = space.Cells.Where(c => !c.OpenDeck).ToList();
         Assert.NotEmpty(covered);
         Assert.All(covered, c => Assert.InRange(c.CeilingY, 2.89f, 2.91f));

@@ -22,6 +22,8 @@ public class StartFlowTests
         Plugin.ScenarioName.Value = "Offshore";
         PurchasableBoat boat = TestWorld.Boat("Cutter");
         Vector3 island = Resources.FindObjectsOfTypeAll<IslandHorizon>().Single(item => item.name == "Saltmere Island").GetPosition();
+        // Without Saltmere's own recovery port the nearest one belongs to another island.
+        Object.Destroy(Resources.FindObjectsOfTypeAll<RecoveryPort>().Single(port => port.parentPort.name == "Saltmere").gameObject);
 
         menu.StartNewGame();
         while (StandIn.RunFrame() > 0) { }
@@ -34,6 +36,7 @@ public class StartFlowTests
         RecoveryPort nearest = Resources.FindObjectsOfTypeAll<RecoveryPort>()
             .OrderBy(port => (port.transform.position - boat.transform.position).sqrMagnitude).First();
         Assert.Same(nearest.parentPort, GameState.lastPort);
+        Assert.NotEqual("Saltmere", GameState.lastPort.name);
     }
 
     [Fact]
