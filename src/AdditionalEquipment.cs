@@ -19,6 +19,9 @@ namespace NewBeginnings {
         // Small items packed into one crate.
         private const int CrateCapacity = 6;
 
+        // The host's prefabs by prefab index; null before the host made its directory.
+        private static GameObject[] Directory => PrefabsDirectory.instance != null ? PrefabsDirectory.instance.directory : null;
+
         // Counts of the same key add up; a pair that is not key=count with a positive count warns
         // and is skipped.
         internal static Dictionary<string, int> Parse(string text) {
@@ -43,15 +46,13 @@ namespace NewBeginnings {
             if (parts.Length < 3 || parts[0] != "native" ||
                 !int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out int index)) return null;
             if (parts.Length > 3 && (parts[^1] == "full" || parts[^1] == "empty")) entry.Water = parts[^1] == "full";
-            GameObject[] directory = PrefabsDirectory.instance != null ? PrefabsDirectory.instance.directory : null;
+            GameObject[] directory = Directory;
             return directory != null && index < directory.Length ? directory[index] : null;
         }
 
         // The directory's first crate prefab, and how many small items it holds; none gives 0.
         internal static GameObject CarrierPrefab(out int crateCount) {
-            GameObject crate = PrefabsDirectory.instance != null
-                ? PrefabsDirectory.instance.directory?.FirstOrDefault(prefab => prefab != null && prefab.GetComponent<ShipItemCrate>() != null)
-                : null;
+            GameObject crate = Directory?.FirstOrDefault(prefab => prefab != null && prefab.GetComponent<ShipItemCrate>() != null);
             crateCount = crate != null ? CrateCapacity : 0;
             return crate;
         }
