@@ -232,13 +232,13 @@ namespace NewBeginnings
                 // Starts from the instance ids already in use so that new crate ids never collide
                 // with them. Ids are drawn from 1 up, which keeps 0 meaning unpacked.
                 HashSet<int> identifiers = new HashSet<int>(SaveablePrefab.existingInstanceIds ?? new List<int>());
-                System.Random seed = new System.Random();
+                System.Random random = new System.Random();
                 // Packable items fill crates in groups of crateCount. With 7 items and a capacity
                 // of 3, crates start at 0, 3 and 6 and hold 3, 3 and 1 items.
                 for (int first = 0; first < packed.Count; first += crateCount)
                 {
                     int identifier;
-                    do { identifier = seed.Next(1, int.MaxValue); } while (!identifiers.Add(identifier));
+                    do { identifier = random.Next(1, int.MaxValue); } while (!identifiers.Add(identifier));
                     Cargo crate = new Cargo {
                         Prefab = carrierPrefab,
                         Data = new SavePrefabData(Vector3.zero, Quaternion.identity, carrierPrefabIndex, true, false,

@@ -90,8 +90,8 @@ namespace NewBeginnings {
             // Prefer a tagged embark collider on a boat with BoatMass, then either property alone, then the first one.
             BoatEmbarkCollider embark = embarks.FirstOrDefault(e => {
                 Collider c = e.GetComponent<Collider>();
-                return c != null && c.CompareTag("EmbarkCol") && HasEnterBoatMass(e);
-            }) ?? embarks.FirstOrDefault(HasEnterBoatMass) ?? embarks.FirstOrDefault(e => {
+                return c != null && c.CompareTag("EmbarkCol") && HasBoatMass(e);
+            }) ?? embarks.FirstOrDefault(HasBoatMass) ?? embarks.FirstOrDefault(e => {
                 Collider c = e.GetComponent<Collider>();
                 return c != null && c.CompareTag("EmbarkCol");
             }) ?? embarks[0];
@@ -145,8 +145,8 @@ namespace NewBeginnings {
             Collider embarkCol = embark.GetComponent<Collider>();
             // The bounds filter applies only when the embark collider is enabled and not
             // degenerate (squared size above 0.01).
-            bool applyCarrierClearance = embarkCol != null && embarkCol.enabled && embarkCol.bounds.size.sqrMagnitude > 0.01f;
-            Bounds carrier = embarkCol != null && embarkCol.enabled ? embarkCol.bounds : default(Bounds);
+            bool applyEmbarkBounds = embarkCol != null && embarkCol.enabled && embarkCol.bounds.size.sqrMagnitude > 0.01f;
+            Bounds embarkBounds = embarkCol != null && embarkCol.enabled ? embarkCol.bounds : default(Bounds);
 
             var cells = new List<BoatDeckCell>();
             var aisleLocal = new List<Vector3>();
@@ -178,12 +178,12 @@ namespace NewBeginnings {
                     float cellClear = ceiling - p.y;
 
                     Vector3 localPos = WalkWorldToBoatLocal(boatRoot, worldBoat, walk, p);
-                    if (applyCarrierClearance) {
+                    if (applyEmbarkBounds) {
                         // Keep only cells within the embark collider's bounds.
                         Vector3 probeWorld = boatRoot.TransformPoint(localPos);
-                        if (probeWorld.y < carrier.min.y - 0.15f || probeWorld.y > carrier.max.y + 0.5f ||
-                            probeWorld.x < carrier.min.x - 0.15f || probeWorld.x > carrier.max.x + 0.15f ||
-                            probeWorld.z < carrier.min.z - 0.15f || probeWorld.z > carrier.max.z + 0.15f) continue;
+                        if (probeWorld.y < embarkBounds.min.y - 0.15f || probeWorld.y > embarkBounds.max.y + 0.5f ||
+                            probeWorld.x < embarkBounds.min.x - 0.15f || probeWorld.x > embarkBounds.max.x + 0.15f ||
+                            probeWorld.z < embarkBounds.min.z - 0.15f || probeWorld.z > embarkBounds.max.z + 0.15f) continue;
                     }
                     bool open = float.IsPositiveInfinity(ceiling);
                     // An open top floor at main deck height is a player spot candidate.
@@ -244,8 +244,8 @@ namespace NewBeginnings {
             if (aisleLocal.Count == 0) return NullBool(out space);
 
             // Prefer candidates above the boat's origin, then take the one nearest their horizontal center.
-            List<Vector3> belowFloor = aisleLocal.Where(p => p.y > 0f).ToList();
-            if (belowFloor.Count > 0) aisleLocal = belowFloor;
+            List<Vector3> aboveOrigin = aisleLocal.Where(p => p.y > 0f).ToList();
+            if (aboveOrigin.Count > 0) aisleLocal = aboveOrigin;
             Vector3 avg = new Vector3(
                 aisleLocal.Average(p => p.x), 0f, aisleLocal.Average(p => p.z));
             // Choosing the sample nearest the horizontal average keeps the spot on actual deck,
@@ -366,7 +366,7 @@ namespace NewBeginnings {
         /// <summary>
         /// True when the embark collider's grandparent carries BoatMass.
         /// </summary>
-        private static bool HasEnterBoatMass(BoatEmbarkCollider embark) {
+        private static bool HasBoatMass(BoatEmbarkCollider embark) {
             return embark != null && embark.transform.parent != null &&
                 embark.transform.parent.parent != null &&
                 embark.transform.parent.parent.GetComponent<BoatMass>() != null;

@@ -143,9 +143,9 @@ internal sealed class BoatCargoPlanner {
           // The opening is the overlap of the two floor-to-ceiling spans. Example: c spans 0 to 2
           // and n spans 0.5 to 1.2, so the opening is 0.7; n's own height is 0.7, below 1.1, so
           // only 0.5 is needed and n is reached but not expanded.
-          var top = Mathf.Max(c.FloorY, n.FloorY);
-          var bottom = Mathf.Min(c.CeilingY, n.CeilingY);
-          var openingHeight = bottom - top;
+          var openingBottom = Mathf.Max(c.FloorY, n.FloorY);
+          var openingTop = Mathf.Min(c.CeilingY, n.CeilingY);
+          var openingHeight = openingTop - openingBottom;
           var nHeight = n.CeilingY - n.FloorY;
           float minOverlap = nHeight >= MinWalkableHeadroom ? MinTransitOverlap : MinReachOverlap;
           if (openingHeight < minOverlap) {
@@ -153,7 +153,7 @@ internal sealed class BoatCargoPlanner {
           }
           // The probe sits 0.45 above the higher floor, or at mid-opening when the opening is
           // under 0.9; an opening of 0.7 probes at 0.35.
-          var testY = top + Mathf.Min(0.45f, openingHeight * 0.5f);
+          var testY = openingBottom + Mathf.Min(0.45f, openingHeight * 0.5f);
           if (isBlockedBetween != null && isBlockedBetween(c, n, testY)) {
             continue;
           }

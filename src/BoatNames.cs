@@ -25,22 +25,22 @@ namespace NewBeginnings {
             // Null boats and blank names are rejected with false.
             if (boat == null || string.IsNullOrWhiteSpace(displayName)) return false;
             Prune();
-            string sharedName = displayName.Trim();
+            string trimmedName = displayName.Trim();
             // Matching by boat keeps at most one entry per boat.
             Registration existing = Registrations.Find(item => item.Boat == boat);
             if (existing != null) {
-                existing.DisplayName = sharedName;
+                existing.DisplayName = trimmedName;
                 return true;
             }
-            Registrations.Add(new Registration { Boat = boat, DisplayName = sharedName });
+            Registrations.Add(new Registration { Boat = boat, DisplayName = trimmedName });
             return true;
         }
 
         internal static string DisplayName(PurchasableBoat boat, string fallback) {
             Prune();
-            Registration repair = boat == null ? null : Registrations.Find(item => item.Boat == boat);
+            Registration registration = boat == null ? null : Registrations.Find(item => item.Boat == boat);
             // Returns the fallback for a null or unregistered boat.
-            return repair == null ? fallback : repair.DisplayName;
+            return registration == null ? fallback : registration.DisplayName;
         }
 
         private static void Prune() {
