@@ -107,12 +107,10 @@ namespace NewBeginnings
             if (!StartBerthPlanner.TryHeight(selected.Body, out float height, out reason)) return false;
 
             System.Random random = new System.Random();
-            Vector2 point;
-            bool preferred;
             if (!OpenWaterPicker.TryPick(origin, islands, place, candidate =>
-                    OpenWater(candidate, height), random, out point, out preferred))
+                    OpenWater(candidate, height), random, out Vector2 point, out bool preferred))
             {
-                reason = "no open water was found around " + ((UnityEngine.Object)anchor).name;
+                reason = "no open water was found around " + anchor.name;
                 return false;
             }
             // preferred is false when the picker falls back to its clearest candidate instead of
@@ -210,9 +208,7 @@ namespace NewBeginnings
                     MaximumDeckItems, MaximumDeckItems));
             foreach (KeyValuePair<string, int> pair in equipment.OrderBy(pair => pair.Key, StringComparer.Ordinal))
             {
-                bool packable;
-                GameObject prefab;
-                SavePrefabData data = Template(pair.Key, out packable, out prefab);
+                SavePrefabData data = Template(pair.Key, out bool packable, out GameObject prefab);
                 if (data == null) continue;
                 // Each unit gets its own copy of the template, because position and crateId are
                 // later written per unit.
@@ -302,7 +298,7 @@ namespace NewBeginnings
                         Priority = barrel ? 0 : crate ? 2 : 1
                     });
                 }
-                BoatCargoPlanner planner = new BoatCargoPlanner(survey.Space.Cells, 0.25f);
+                BoatCargoPlanner planner = new BoatCargoPlanner(survey.Space.Cells, BoatCargoPlanner.DefaultCellSize);
                 BoatCargoPlacementResult plan = planner.Plan(specs, box => BoatCargoPlacement.IsStructureClear(survey.Space, box),
                     survey.Player, 0.85f);
                 foreach (BoatCargoSlot slotPlan in plan.Placed)
@@ -407,8 +403,7 @@ namespace NewBeginnings
             packable = false;
             prefab = null;
             if (key == "bundle:wallhooks") { Plugin.Instance?.Warn("A box of wall hooks cannot be stowed at sea; it was left out."); return null; }
-            EquipmentEntry entry;
-            prefab = AdditionalEquipment.ResolveKey(key, out entry);
+            prefab = AdditionalEquipment.ResolveKey(key, out EquipmentEntry entry);
             ShipItem item = prefab != null ? prefab.GetComponent<ShipItem>() : null;
             SaveablePrefab saved = prefab != null ? prefab.GetComponent<SaveablePrefab>() : null;
             if (item == null || saved == null) { Plugin.Instance?.Warn("Starting equipment " + key + " is unavailable and was left out."); return null; }
@@ -483,7 +478,7 @@ namespace NewBeginnings
                 // PlayerEmbark.
                 embarker.ObserverTriggerEnter(survey.Space.EmbarkCollider);
                 PlayerEmbarkMethod.Invoke(embarker, null);
-                Plugin.Instance?.DebugLog(string.Format("At-sea start embarked player directly on {0} at boat-local {1}.", ((UnityEngine.Object)survey.Space.BoatRoot).name, survey.Player));
+                Plugin.Instance?.DebugLog(string.Format("At-sea start embarked player directly on {0} at boat-local {1}.", survey.Space.BoatRoot.name, survey.Player));
             }
             catch (Exception exception) { Plugin.Instance?.Warn("At-sea direct player embark failed: " + exception.Message); }
             finally { controller.enabled = enabled; }

@@ -86,7 +86,7 @@ internal sealed class BoatCargoPlanner {
   // standing headroom are expanded further.
   //
   // isBlockedBetween (optional) tests a crossing between two cells at the given height.
-  internal static List<BoatDeckCell> FilterReachableCells(List<BoatDeckCell> allCells, System.Func<BoatDeckCell, BoatDeckCell, float, bool>? isBlockedBetween = null) {
+  internal static List<BoatDeckCell> FilterReachableCells(List<BoatDeckCell> allCells, Func<BoatDeckCell, BoatDeckCell, float, bool>? isBlockedBetween = null) {
     if (allCells == null || allCells.Count == 0) {
       return [];
     }

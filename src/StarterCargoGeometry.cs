@@ -109,18 +109,16 @@ namespace NewBeginnings
             Bounds local;
             // Box and mesh colliders give local bounds that the corner loop transforms. Capsules
             // and spheres are placed directly, and other types add nothing.
-            if (collider is BoxCollider)
+            if (collider is BoxCollider box)
             {
-                BoxCollider box = (BoxCollider)collider;
                 local = new Bounds(box.center, box.size);
             }
-            else if (collider is MeshCollider && ((MeshCollider)collider).sharedMesh != null)
+            else if (collider is MeshCollider mesh && mesh.sharedMesh != null)
             {
-                local = ((MeshCollider)collider).sharedMesh.bounds;
+                local = mesh.sharedMesh.bounds;
             }
-            else if (collider is CapsuleCollider)
+            else if (collider is CapsuleCollider capsule)
             {
-                CapsuleCollider capsule = (CapsuleCollider)collider;
                 Vector3 scale = collider.transform.lossyScale;
                 scale = new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z));
                 Vector3 axis = capsule.direction == 0 ? Vector3.right : capsule.direction == 1 ? Vector3.up : Vector3.forward;
@@ -139,9 +137,8 @@ namespace NewBeginnings
                 Add(new Bounds(center, extent * 2f), ref result, ref found);
                 return;
             }
-            else if (collider is SphereCollider)
+            else if (collider is SphereCollider sphere)
             {
-                SphereCollider sphere = (SphereCollider)collider;
                 Vector3 scale = collider.transform.lossyScale;
                 // Radius is scaled by the largest absolute scale component.
                 float radius = sphere.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Max(Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
