@@ -3,12 +3,7 @@
  * an entry, and DisplayName reads it back with a caller-given fallback. Both first prune entries
  * whose boat compares equal to null, as destroyed Unity objects do.
  */
-using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.SceneManagement;
 namespace NewBeginnings {
     // Custom display names registered for purchasable boats.
     public static class BoatNames {

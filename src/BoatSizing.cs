@@ -2,9 +2,6 @@
  * Sorts a hull into size tiers by length and beam (twice the radius), returning null for
  * non-finite or non-positive input.
  */
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
 namespace NewBeginnings {
     internal static class BoatSizing {
         internal static BoatSize? FromHull(float length, float radius) {

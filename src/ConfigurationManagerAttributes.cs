@@ -3,15 +3,6 @@
  * defaults in place.
  */
 using System;
-using System.Collections.Concurrent;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.SceneManagement;
-using Debug = UnityEngine.Debug;
 namespace NewBeginnings {
     // Display hints read by ConfigurationManager for how settings are shown.
     internal sealed class ConfigurationManagerAttributes {

@@ -2,10 +2,7 @@
  * Gathers everything chosen for a new start: the port or recovery port, destination, berth plan,
  * boat with its body and mooring parts, starter set, region, size and options.
  */
-using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 namespace NewBeginnings {
     // The fully resolved starting location, whichever menu flow it came from.
     internal sealed class ResolvedStart {

@@ -6,7 +6,6 @@
  * item's current position. SimpleBox uses the same root and child filter to accept only items
  * whose one solid collider is a BoxCollider; IsUprightBox and TryTabletopRotation depend on it.
  */
-using HarmonyLib;
 using UnityEngine;
 
 namespace NewBeginnings
